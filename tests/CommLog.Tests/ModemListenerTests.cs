@@ -55,6 +55,20 @@ namespace CommLog.Tests
         }
 
         [Fact]
+        public async Task WithoutNetworkToolsKeepsRunning()
+        {
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", "/nonexistent");
+            try
+            {
+                var messages = await RunListener(m => m.Any(s => s.Contains("'ip'")));
+                Assert.Contains(messages, s => s.StartsWith("Exception: ") && s.Contains("'ifconfig'"));
+                Assert.Contains(messages, s => s.StartsWith("Exception: ") && s.Contains("'ip'"));
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
+        }
+
+        [Fact]
         public async Task SendsQueriesAndLogsEachLine()
         {
             using var modem = Process.Start(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/modem.sh"))!;

@@ -55,8 +55,8 @@ namespace CommLog
         {
             while (!stoppingToken.IsCancellationRequested)
             {
-                PrintIF();
-                PrintIPRoutes();
+                try { PrintIF(); } catch (Exception ex) { _logger.LogError("Exception: " + ex.Message); }
+                try { PrintIPRoutes(); } catch (Exception ex) { _logger.LogError("Exception: " + ex.Message); }
                 PrintDHCP();
                 PrintSTATQRY();
                 PrintSIM();
