@@ -32,20 +32,18 @@ namespace CommLog
         {
             if (serialPort.BytesToRead > 0)
             {
-                string inCommingData = serialPort.ReadExisting();
+                string incomingData = serialPort.ReadExisting();
+                foreach (char ch in incomingData)
                 {
-                    foreach (char ch in inCommingData)
+                    if (ch == '\n')
                     {
-                        if (ch == '\n')
-                        {
-                            stringBuilder.Append(ch);
-                            _logger.LogInformation("Received: " + stringBuilder.ToString());
-                            stringBuilder.Clear();
-                        }
-                        else
-                        {
-                            stringBuilder.Append(ch);
-                        }
+                        stringBuilder.Append(ch);
+                        _logger.LogInformation("Received: " + stringBuilder.ToString());
+                        stringBuilder.Clear();
+                    }
+                    else
+                    {
+                        stringBuilder.Append(ch);
                     }
                 }
             }
